@@ -1,0 +1,48 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace PICFlash.Tests
+{
+   // Runs the built program as a user does, in a temporary folder, against stubs/device.py
+   public class ProgramTests
+   {
+      private readonly string _dir = Directory.CreateTempSubdirectory("picflash").FullName;
+      private readonly byte[] _image = Enumerable.Range(0, 0x400).Select(i => (byte)(i * 7 + (i >> 8))).ToArray();
+
+      private string Run(params string[] args)
+      {
+         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = _dir, RedirectStandardOutput = true };
+         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "PICFlash.dll"));
+         foreach (var arg in args) start.ArgumentList.Add(arg);
+         using var program = Process.Start(start);
+         var output = program.StandardOutput.ReadToEndAsync();
+         if (!program.WaitForExit(30000))
+         {
+            program.Kill();
+            Assert.Fail("PICFlash did not end");
+         }
+         Assert.Equal(0, program.ExitCode);
+         return output.Result;
+      }
+
+      [Theory]
+      [InlineData("ERR: Incorrect number of command line arguments", "COM7", "r", "0", "100")]
+      [InlineData("ERR: Invalid COM port in argument 1.", "LPT1", "r", "0", "100", "con")]
+      [InlineData("ERR: Invalid command in argument 2.", "COM7", "x", "0", "100", "con")]
+      [InlineData("ERR: Address out of range in argument 3.", "COM7", "r", "200000", "100", "con")]
+      [InlineData("ERR: Length out of range in argument 4.", "COM7", "r", "0", "200000", "con")]
+      [InlineData("ERR: Invalid filename in argument 5.", "COM7", "w", "0", "100", "missing.bin")]
+      [InlineData("ERR: Invalid filename in argument 5.", "COM7", "r", "0", "100", "ab")]
+      public void BadArgumentsPrintTheirErrorAndOpenNoPort(string error, params string[] args)
+      {
+         var output = Run(args);
+         Assert.Contains(error, output);
+         Assert.Equal(args.Length != 5, output.Contains("PICFlash.exe [COMx] [r/w] [addr] [length] [con/filename]"));
+         Assert.DoesNotContain("COM port:", output);
+      }
+   }
+}
