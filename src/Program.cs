@@ -136,19 +136,22 @@ namespace PICFlash
          // Read into a file
          if (!write)
          {
+            // Replies go into the file named in argument 5, unless it is the console
+            FileStream outFile = toConsole ? null : File.Create(fileName);
+            cmdPtr += addr;  // Argument 4 is a length; the loop runs up to the end address
             // Setup the command buffer for the read
             for (int ptr = addr; ptr < cmdPtr; ptr += 256)
             {
                _bufPtr = 0;
                _buffer[_bufPtr++] = 0x05;
                _buffer[_bufPtr++] = 0x80;
-               // The 24-bit address goes out high byte first; the range check above keeps it
-               // within 0x1fffff.
+               // The 24-bit address goes out high byte first; the range checks above keep it
+               // within 24 bits.
                _buffer[_bufPtr++] = (byte)((ptr >> 16) & 0xff);
                _buffer[_bufPtr++] = (byte)((ptr >> 8) & 0xff);
                _buffer[_bufPtr++] = (byte)(ptr & 0xff);
                // A full chunk sends a size byte of 0 and a shorter tail sends the remainder, e.g.
-               // ptr 0x100 with length 0x180 gives 0x80.
+               // address 0x100 with length 0x180 gives 0 at ptr 0x100, then 0x80 at ptr 0x200.
                if ((ptr + 256) <= cmdPtr)
                   _buffer[_bufPtr++] = 0;
                else
@@ -167,8 +170,10 @@ namespace PICFlash
                // Only one reply byte is waited for and printed per request.
                ReadBytesFromSerial(1);
                PrintBytesFromBuf(0, 1, true);
+               outFile?.WriteByte(_buffer[0]);
                Console.WriteLine(string.Empty);
             }
+            outFile?.Close();
          }
          _serialPort.Close();
        }

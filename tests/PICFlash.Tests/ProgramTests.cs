@@ -29,6 +29,22 @@ namespace PICFlash.Tests
          return output.Result;
       }
 
+      private string RunWithDevice(params string[] args)
+      {
+         File.WriteAllBytes(Path.Combine(_dir, "image.bin"), _image);
+         var stub = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/device.py"));
+         using var device = Process.Start(new ProcessStartInfo("python3") { WorkingDirectory = _dir, ArgumentList = { stub, "COM7", "image.bin" } });
+         try
+         {
+            for (int i = 0; i < 100 && !File.Exists(Path.Combine(_dir, "COM7")); i++) Thread.Sleep(50);
+            return Run(args);
+         }
+         finally
+         {
+            device.Kill();
+         }
+      }
+
       [Theory]
       [InlineData("ERR: Incorrect number of command line arguments", "COM7", "r", "0", "100")]
       [InlineData("ERR: Invalid COM port in argument 1.", "LPT1", "r", "0", "100", "con")]
@@ -43,6 +59,22 @@ namespace PICFlash.Tests
          Assert.Contains(error, output);
          Assert.Equal(args.Length != 5, output.Contains("PICFlash.exe [COMx] [r/w] [addr] [length] [con/filename]"));
          Assert.DoesNotContain("COM port:", output);
+      }
+
+      [Fact]
+      public void ReadToConsoleRequestsEachBlockAndPrintsTheReplies()
+      {
+         var output = RunWithDevice("COM7", "r", "100", "180", "con");
+         var trace = output.Split('\n').Select(line => line.TrimEnd('\r', ' ')).SkipWhile(line => !line.StartsWith("> ")).Where(line => line != "");
+         Assert.Equal(new[] { "> 05 80 00 01 00 00", $"< {_image[0x100]:x2}", "> 05 80 00 02 00 80", $"< {_image[0x200]:x2}" }, trace);
+      }
+
+      [Fact]
+      public void ReadToFileWritesTheReplies()
+      {
+         var output = RunWithDevice("COM7", "r", "10", "200", "out.bin");
+         Assert.Contains("Output:   out.bin", output);
+         Assert.Equal(new[] { _image[0x10], _image[0x110] }, File.ReadAllBytes(Path.Combine(_dir, "out.bin")));
       }
    }
 }
