@@ -96,6 +96,7 @@ namespace PICFlash
                Console.WriteLine("ERR: Invalid filename in argument 5.");
                return;
             }
+            fileName = args[4];
          }
          Console.WriteLine($"   COM port: {comPort}");
          Console.WriteLine("   Command:  "+(write?"Write":"Read"));

@@ -76,5 +76,15 @@ namespace PICFlash.Tests
          Assert.Contains("Output:   out.bin", output);
          Assert.Equal(new[] { _image[0x10], _image[0x110] }, File.ReadAllBytes(Path.Combine(_dir, "out.bin")));
       }
+
+      [Fact]
+      public void WriteNamesTheInputPrintsTheAtrAndSendsNoRequest()
+      {
+         File.WriteAllBytes(Path.Combine(_dir, "in.bin"), new byte[] { 1, 2, 3 });
+         var output = RunWithDevice("COM7", "w", "0", "100", "in.bin");
+         Assert.Contains("Input:    in.bin", output);
+         Assert.Matches("\n< ([0-9a-f]{2} ){12}\r?\n", output);
+         Assert.DoesNotContain("\n> ", output);
+      }
    }
 }
