@@ -11,7 +11,7 @@ namespace PICFlash
       private const int ATRlen = 12;         // Length of the ATR
 
       private static byte[] _buffer;
-      private static byte _bufPtr;
+      private static int _bufPtr;
       private static SerialPort _serialPort;
 
       // Main entry point
@@ -168,10 +168,11 @@ namespace PICFlash
 
                // Read the response.
                Console.Write("< ");
-               // Only one reply byte is waited for and printed per request.
-               ReadBytesFromSerial(1);
-               PrintBytesFromBuf(0, 1, true);
-               outFile?.WriteByte(_buffer[0]);
+               // The device answers with the block; the bytes asked for are waited for and kept.
+               int size = Math.Min(256, cmdPtr - ptr);
+               ReadBytesFromSerial(size);
+               PrintBytesFromBuf(0, size, true);
+               outFile?.Write(_buffer, 0, size);
                Console.WriteLine(string.Empty);
             }
             outFile?.Close();
@@ -181,7 +182,7 @@ namespace PICFlash
 
       // -------------------------------------------------------------
       // Print all the bytes in the buffer from startPtr to length
-      public static void PrintBytesFromBuf(int startPtr, byte length, bool spaces)
+      public static void PrintBytesFromBuf(int startPtr, int length, bool spaces)
       {
          // The loop stops at the index "length", not at startPtr + length, so it only matches the
          // comment when startPtr is 0.
@@ -197,6 +198,7 @@ namespace PICFlash
       // Blocking: returns when either 'length' number of bytes are sent or the timeout period expires
       public static void SendBytesToSerial(byte length)
       {
+         _bufPtr = 0;  // the ptr is managed by the ISR
          // Blocks up to WriteTimeout (500 ms) and throws TimeoutException if the bytes cannot be
          // sent in time.
          _serialPort.Write(_buffer, 0, length);
@@ -205,11 +207,10 @@ namespace PICFlash
       // -------------------------------------------------------------
       // Wait until 'length' number of bytes show up in the buffer.
       // Blocking: returns when 'length' number of bytes are received on the serial port
-      public static void ReadBytesFromSerial(byte length)
+      public static void ReadBytesFromSerial(int length)
       {
-         // Any bytes already received are overwritten from index 0 by later events; this assumes
-         // the device replies only after this reset.
-         _bufPtr = 0;  // the ptr is managed by the ISR
+         // Counts from the last reset of _bufPtr: before Open for the ATR, in SendBytesToSerial
+         // for a reply.
          while (_bufPtr < length) Thread.Sleep(1);
       }
 
@@ -223,8 +224,7 @@ namespace PICFlash
          // end of the 256-byte buffer.
          var bytesRead = _serialPort.Read(_buffer, _bufPtr, 256 - _bufPtr);
 
-         // _bufPtr is a byte, so a full 256-byte fill wraps it back to 0.
-         _bufPtr += (byte)bytesRead;
+         _bufPtr += bytesRead;
       }
    }
 }

@@ -3,7 +3,7 @@
 # It is not part of PICFlash. Usage: python3 stubs/device.py NAME IMAGE
 # It links NAME (such as COM7) in the working folder to a pseudo-terminal. Each time the port is
 # opened it sends a 12-byte ATR, then answers each read request (05 80, then the 24-bit address
-# high byte first) with the image's byte at that address, FF past the image's end.
+# high byte first) with the image's 256-byte block from that address, FF past the image's end.
 import os, pty, select, signal, sys, time
 
 ATR = b"PIC BOOT 1.0"
@@ -22,7 +22,7 @@ try:
    while True:
       while any(events & select.POLLHUP for _, events in poller.poll(0)):
          time.sleep(0.05)  # wait for the program to open the port
-      time.sleep(0.2)  # the program resets its buffer just after Open
+      time.sleep(0.2)  # let the program finish setting up the port
       os.write(master, ATR)
       buf = b""
       while True:
@@ -38,7 +38,6 @@ try:
             request, buf = buf[:5], buf[5:]
             if request[:2] == b"\x05\x80":
                addr = int.from_bytes(request[2:], "big")
-               time.sleep(0.02)
-               os.write(master, image[addr:addr + 1] or b"\xff")
+               os.write(master, image[addr:addr + 256].ljust(256, b"\xff"))
 finally:
    os.remove(name)

@@ -13,6 +13,8 @@ namespace PICFlash.Tests
       private readonly string _dir = Directory.CreateTempSubdirectory("picflash").FullName;
       private readonly byte[] _image = Enumerable.Range(0, 0x400).Select(i => (byte)(i * 7 + (i >> 8))).ToArray();
 
+      private string Hex(int from, int count) => string.Join(" ", _image.Skip(from).Take(count).Select(b => $"{b:x2}"));
+
       private string Run(params string[] args)
       {
          var start = new ProcessStartInfo("dotnet") { WorkingDirectory = _dir, RedirectStandardOutput = true };
@@ -66,15 +68,15 @@ namespace PICFlash.Tests
       {
          var output = RunWithDevice("COM7", "r", "100", "180", "con");
          var trace = output.Split('\n').Select(line => line.TrimEnd('\r', ' ')).SkipWhile(line => !line.StartsWith("> ")).Where(line => line != "");
-         Assert.Equal(new[] { "> 05 80 00 01 00 00", $"< {_image[0x100]:x2}", "> 05 80 00 02 00 80", $"< {_image[0x200]:x2}" }, trace);
+         Assert.Equal(new[] { "> 05 80 00 01 00 00", "< " + Hex(0x100, 0x100), "> 05 80 00 02 00 80", "< " + Hex(0x200, 0x80) }, trace);
       }
 
       [Fact]
       public void ReadToFileWritesTheReplies()
       {
-         var output = RunWithDevice("COM7", "r", "10", "200", "out.bin");
+         var output = RunWithDevice("COM7", "r", "200", "180", "out.bin");
          Assert.Contains("Output:   out.bin", output);
-         Assert.Equal(new[] { _image[0x10], _image[0x110] }, File.ReadAllBytes(Path.Combine(_dir, "out.bin")));
+         Assert.Equal(_image[0x200..0x380], File.ReadAllBytes(Path.Combine(_dir, "out.bin")));
       }
 
       [Fact]
