@@ -57,7 +57,7 @@ namespace PICFlash
             return;
          }
          // Anything that is not "r" has already been limited to "w" by the check above.
-         write = String.Compare(args[1].Substring(0, 1).ToLower(), "r", StringComparison.OrdinalIgnoreCase) == 0 ? false : true;
+         write = String.Compare(args[1].Substring(0, 1).ToLower(), "r", StringComparison.OrdinalIgnoreCase) != 0;
          // Convert.ToInt32 throws on text that is not hex, and values such as "FFFFFFFF" come back
          // negative, which the range check rejects.
          addr = Convert.ToInt32(args[2], 16);
